@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ServiceManager
+{
+    public partial class App : Application
+    {
+    }
+}
