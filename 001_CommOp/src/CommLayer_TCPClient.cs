@@ -162,7 +162,7 @@ namespace CommOp
 
         /// <summary>
         /// Connect callback on a socket thread. It reports the resulting status and starts the
-        /// receive loop only when connected.
+        /// receive loop only when connected; a failed connect reports Disconnected.
         /// </summary>
         public void OnConnected(IAsyncResult asyn)
         {
@@ -186,6 +186,7 @@ namespace CommOp
             }
             catch (Exception)
             {
+                ChangeLinkStatus(LinkStatus.Disconnected);
             }
         }
 

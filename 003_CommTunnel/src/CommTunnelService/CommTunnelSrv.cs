@@ -274,7 +274,7 @@ namespace CommTunnelService
         }
 
         /// <summary>
-        /// When the slave connects, the pending B data is written to the master, not to the slave.
+        /// When the slave connects, the pending B data is written to the slave.
         /// </summary>
         private void OnEndPointASlaveLinkStatusChanged(object sender, LinkStatusChangeEventArgs e)
         {
@@ -284,7 +284,7 @@ namespace CommTunnelService
             {
                 byte[] data;
                 data = (byte[])EP2DataBuffer.ToArray(typeof(byte));
-                mEPMaster.Write(data, 0, data.Length);
+                mEPSlaver.Write(data, 0, data.Length);
                 this.EP2DataBuffer.Clear();
             }
         }
@@ -383,14 +383,14 @@ namespace CommTunnelService
         {
             emViewFormat vf = mConfig.ViewFormat;
             string txt = CommonData.GetViewString(e.Data, vf);
-            this.EP1DataBuffer.AddRange(e.Data);
             UpdateLog("EPA(S) Rec: " + txt);
 
             bool bClear = false;
-            // Slave data is always buffered but forwarded only when the slave is configured with
-            // To. Without To it stays in EP1DataBuffer until master traffic flushes it.
+            // Slave data is buffered and forwarded only when the slave is configured with To.
+            // Without To it is logged and dropped.
             if (this.mConfig.EndPointSlave.To)
             {
+                this.EP1DataBuffer.AddRange(e.Data);
                 byte[] data;
                 data = (byte[])EP1DataBuffer.ToArray(typeof(byte));
 
