@@ -16,6 +16,7 @@ namespace CommOp
         protected DataSentInfo mDataSentInfo = new DataSentInfo();
 
         private LinkStatus mLinkStatus = LinkStatus.Disconnected;
+        private readonly object mStatusLock = new object();
 
         /// <summary>
         /// Creates the TCP client link for a TcpClientData and the TCP server link for a
@@ -55,13 +56,26 @@ namespace CommOp
         public abstract void Write(byte[] buffer, int offset, int count);
         public abstract bool IsConnected { get; }
 
+        /// <summary>
+        /// Records the status and raises LinkStatusChanged when it differs from the last one, so
+        /// a closed client whose pending receive reports Disconnected again raises no event. The
+        /// event is raised under the lock: when Close returns, its Disconnected has been handled.
+        /// </summary>
         protected void ChangeLinkStatus(LinkStatus status)
         {
-            mLinkStatus = status;
-            LinkStatusChangedHandler handler = LinkStatusChanged;
-            if (handler != null)
+            lock (mStatusLock)
             {
-                handler(this, new LinkStatusChangeEventArgs(status));
+                if (mLinkStatus == status)
+                {
+                    return;
+                }
+                mLinkStatus = status;
+
+                LinkStatusChangedHandler handler = LinkStatusChanged;
+                if (handler != null)
+                {
+                    handler(this, new LinkStatusChangeEventArgs(status));
+                }
             }
         }
 
