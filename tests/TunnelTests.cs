@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -93,6 +94,143 @@ namespace CommTunnel.Tests
             }
             slaveListener.Stop();
             bListener.Stop();
+        }
+
+        [Fact]
+        public void RelaysBothWaysAndHoldsDataForTheMaster()
+        {
+            WriteConfig("ASCII", Link("EndPointMaster", true, 17211), "",
+                EndPoint("TunnelEndPoint", true, 17212, true, true),
+                EndPoint("TunnelEndPoint", true, 17213, false, false));
+            CommTunnelSrv srv = new CommTunnelSrv();
+            srv.Start();
+
+            TcpClient b = Connect(17212);
+            TcpClient other = Connect(17213);
+            Wait.Send(b, "b1");
+            Wait.Send(other, "x");
+            Thread.Sleep(300);
+            TcpClient a = Connect(17211);
+            Assert.Equal("b1", Wait.Read(a, 2));
+
+            Wait.Send(a, "a1");
+            Assert.Equal("a1", Wait.Read(b, 2));
+            Wait.Send(b, "b2");
+            Assert.Equal("b2", Wait.Read(a, 2));
+            AssertNothingMore(a);
+            AssertNothingMore(other);
+
+            srv.Stop();
+            a.Close();
+            b.Close();
+            other.Close();
+        }
+
+        [Fact]
+        public void ReopensALinkWhoseServerComesUpLaterAndSendsItThePendingData()
+        {
+            WriteConfig("ASCII", Link("EndPointMaster", true, 17221), "",
+                EndPoint("TunnelEndPoint", false, 17222, true, true));
+            CommTunnelSrv srv = new CommTunnelSrv();
+            srv.Start();
+            TcpClient a = Connect(17221);
+            Wait.Send(a, "a1");
+            Thread.Sleep(1500);
+
+            TcpListener listener = Listen(17222);
+            TcpClient b = Accept(listener);
+            Assert.Equal("a1", Wait.Read(b, 2));
+
+            srv.Stop();
+            a.Close();
+            b.Close();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void SlaveGetsPendingAndFromDataButSendsNothingUnlessMarkedTo()
+        {
+            WriteConfig("ASCII", Link("EndPointMaster", true, 17231),
+                EndPoint("EndPointSlave", true, 17232, false, true),
+                EndPoint("TunnelEndPoint", true, 17233, true, true));
+            CommTunnelSrv srv = new CommTunnelSrv();
+            srv.Start();
+
+            TcpClient b = Connect(17233);
+            Wait.Send(b, "b0");
+            Thread.Sleep(300);
+            TcpClient slave = Connect(17232);
+            Assert.Equal("b0", Wait.Read(slave, 2));
+
+            TcpClient a = Connect(17231);
+            Wait.Send(slave, "s1");
+            Thread.Sleep(300);
+            Wait.Send(a, "a1");
+            Assert.Equal("a1", Wait.Read(b, 2));
+            AssertNothingMore(b);
+
+            Wait.Send(b, "b1");
+            Assert.Equal("b1", Wait.Read(slave, 2));
+            Assert.Equal("b1", Wait.Read(a, 2));
+
+            srv.Stop();
+            a.Close();
+            b.Close();
+            slave.Close();
+        }
+
+        [Fact]
+        public void LogsStatusChangesAndDataInTheViewFormat()
+        {
+            File.Delete(LogPath);
+            WriteConfig("Hex", Link("EndPointMaster", true, 17241), "");
+            CommTunnelSrv srv = new CommTunnelSrv();
+            srv.Start();
+            TcpClient a = Connect(17241);
+            a.GetStream().Write(new byte[] { 0x01, 0xAB }, 0, 2);
+            Wait.Until(() => File.Exists(LogPath) && File.ReadAllText(LogPath).Contains("EPA Rec: 01 AB"), "the data in the log");
+            srv.Stop();
+            a.Close();
+
+            string today = DateTime.Now.ToString("dd-MM-yyyy");
+            string[] lines = File.ReadAllLines(LogPath);
+            Assert.Contains(lines, l => l.StartsWith(today) && l.EndsWith("Endpoint A Master Connected"));
+            Assert.Contains(lines, l => l.StartsWith(today) && l.EndsWith("EPA Rec: 01 AB"));
+        }
+
+        [Fact]
+        public void ASettingsFileThatCannotBeParsedIsLoggedAndOpensNoLink()
+        {
+            File.Delete(LogPath);
+            File.WriteAllText(HelpFunction.GetDefaultConfigFilePath(),
+                "<TunnelConfig xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" + Link("EndPointMaster", true, 17251));
+            new CommTunnelSrv().Start();
+
+            Assert.Throws<SocketException>(() => Connect(17251));
+            Assert.Contains("XML", File.ReadAllText(LogPath));
+        }
+
+        [Fact]
+        public void ServiceStartRelaysAndStopClosesEveryLink()
+        {
+            WriteConfig("ASCII", Link("EndPointMaster", true, 17261), "",
+                EndPoint("TunnelEndPoint", true, 17262, true, true));
+            TunnelSrv service = new TunnelSrv();
+            ProjectInstaller installer = new ProjectInstaller();
+            Assert.Equal("CommTunnelService", service.ServiceName);
+            Assert.Contains(installer.Installers.Cast<System.Configuration.Install.Installer>(), i => (i as System.ServiceProcess.ServiceInstaller)?.ServiceName == service.ServiceName);
+
+            typeof(TunnelSrv).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+            TcpClient a = Connect(17261);
+            TcpClient b = Connect(17262);
+            Wait.Send(a, "a1");
+            Assert.Equal("a1", Wait.Read(b, 2));
+
+            typeof(TunnelSrv).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            AssertClosedByRelay(a);
+            AssertClosedByRelay(b);
+            a.Close();
+            b.Close();
         }
     }
 }
