@@ -61,7 +61,7 @@ namespace CommTunnel.Tests
         static void CloseClientThenServer(Link client, Link server)
         {
             client.Layer.Close();
-            Wait.Until(() => server.Last == LinkStatus.Listening, "server listening again");
+            Peer.WaitUntil(() => server.Last == LinkStatus.Listening, "server listening again");
             server.Layer.Close();
         }
 
@@ -70,11 +70,11 @@ namespace CommTunnel.Tests
         {
             Link server = Server(17101);
             Link client = Client(17101);
-            Wait.Until(() => client.Last == LinkStatus.Connected && server.Last == LinkStatus.Connected, "connect");
+            Peer.WaitUntil(() => client.Last == LinkStatus.Connected && server.Last == LinkStatus.Connected, "connect");
 
             client.Write("to server");
             server.Write("to client");
-            Wait.Until(() => server.Text == "to server" && client.Text == "to client", "data");
+            Peer.WaitUntil(() => server.Text == "to server" && client.Text == "to client", "data");
 
             Assert.True(client.Layer.IsConnected && server.Layer.IsConnected);
             Assert.Equal(new[] { LinkStatus.Connecting, LinkStatus.Connected }, client.Statuses.ToArray());
@@ -87,7 +87,7 @@ namespace CommTunnel.Tests
         public void ClientWithNoServerReportsDisconnected()
         {
             Link client = Client(17102);
-            Wait.Until(() => client.Last == LinkStatus.Disconnected, "Disconnected");
+            Peer.WaitUntil(() => client.Last == LinkStatus.Disconnected, "Disconnected");
             Assert.False(client.Layer.IsConnected);
         }
 
@@ -96,14 +96,14 @@ namespace CommTunnel.Tests
         {
             Link server = Server(17103);
             Link first = Client(17103);
-            Wait.Until(() => server.Last == LinkStatus.Connected, "first client");
+            Peer.WaitUntil(() => server.Last == LinkStatus.Connected, "first client");
             first.Layer.Close();
-            Wait.Until(() => server.Last == LinkStatus.Listening, "listening again");
+            Peer.WaitUntil(() => server.Last == LinkStatus.Listening, "listening again");
 
             Link second = Client(17103);
-            Wait.Until(() => second.Last == LinkStatus.Connected && server.Last == LinkStatus.Connected, "second client");
+            Peer.WaitUntil(() => second.Last == LinkStatus.Connected && server.Last == LinkStatus.Connected, "second client");
             second.Write("again");
-            Wait.Until(() => server.Text == "again", "data from the second client");
+            Peer.WaitUntil(() => server.Text == "again", "data from the second client");
             CloseClientThenServer(second, server);
         }
 
@@ -112,14 +112,14 @@ namespace CommTunnel.Tests
         {
             Link server = Server(17104);
             Link client = Client(17104);
-            Wait.Until(() => client.Last == LinkStatus.Connected && server.Last == LinkStatus.Connected, "connect");
+            Peer.WaitUntil(() => client.Last == LinkStatus.Connected && server.Last == LinkStatus.Connected, "connect");
             ((CommLayerBase)server.Layer).PacingBetweenBytes = 2;
             ((CommLayerBase)client.Layer).PacingBetweenBytes = 2;
 
             string text = "0123456789abcdefghijklmnopqrstuvwxyz";
             client.Write(text);
             server.Write(text);
-            Wait.Until(() => server.Text.Length == text.Length && client.Text.Length == text.Length, "paced data");
+            Peer.WaitUntil(() => server.Text.Length == text.Length && client.Text.Length == text.Length, "paced data");
             Assert.Equal(text, server.Text);
             Assert.Equal(text, client.Text);
             CloseClientThenServer(client, server);

@@ -48,7 +48,7 @@ namespace CommTunnel.Tests
 
         static TcpClient Accept(TcpListener listener)
         {
-            Wait.Until(listener.Pending, "the relay to connect");
+            Peer.WaitUntil(listener.Pending, "the relay to connect");
             return listener.AcceptTcpClient();
         }
 
@@ -107,16 +107,16 @@ namespace CommTunnel.Tests
 
             TcpClient b = Connect(17212);
             TcpClient other = Connect(17213);
-            Wait.Send(b, "b1");
-            Wait.Send(other, "x");
+            Peer.Send(b, "b1");
+            Peer.Send(other, "x");
             Thread.Sleep(300);
             TcpClient a = Connect(17211);
-            Assert.Equal("b1", Wait.Read(a, 2));
+            Assert.Equal("b1", Peer.Read(a, 2));
 
-            Wait.Send(a, "a1");
-            Assert.Equal("a1", Wait.Read(b, 2));
-            Wait.Send(b, "b2");
-            Assert.Equal("b2", Wait.Read(a, 2));
+            Peer.Send(a, "a1");
+            Assert.Equal("a1", Peer.Read(b, 2));
+            Peer.Send(b, "b2");
+            Assert.Equal("b2", Peer.Read(a, 2));
             AssertNothingMore(a);
             AssertNothingMore(other);
 
@@ -134,12 +134,12 @@ namespace CommTunnel.Tests
             CommTunnelSrv srv = new CommTunnelSrv();
             srv.Start();
             TcpClient a = Connect(17221);
-            Wait.Send(a, "a1");
+            Peer.Send(a, "a1");
             Thread.Sleep(1500);
 
             TcpListener listener = Listen(17222);
             TcpClient b = Accept(listener);
-            Assert.Equal("a1", Wait.Read(b, 2));
+            Assert.Equal("a1", Peer.Read(b, 2));
 
             srv.Stop();
             a.Close();
@@ -157,21 +157,21 @@ namespace CommTunnel.Tests
             srv.Start();
 
             TcpClient b = Connect(17233);
-            Wait.Send(b, "b0");
+            Peer.Send(b, "b0");
             Thread.Sleep(300);
             TcpClient slave = Connect(17232);
-            Assert.Equal("b0", Wait.Read(slave, 2));
+            Assert.Equal("b0", Peer.Read(slave, 2));
 
             TcpClient a = Connect(17231);
-            Wait.Send(slave, "s1");
+            Peer.Send(slave, "s1");
             Thread.Sleep(300);
-            Wait.Send(a, "a1");
-            Assert.Equal("a1", Wait.Read(b, 2));
+            Peer.Send(a, "a1");
+            Assert.Equal("a1", Peer.Read(b, 2));
             AssertNothingMore(b);
 
-            Wait.Send(b, "b1");
-            Assert.Equal("b1", Wait.Read(slave, 2));
-            Assert.Equal("b1", Wait.Read(a, 2));
+            Peer.Send(b, "b1");
+            Assert.Equal("b1", Peer.Read(slave, 2));
+            Assert.Equal("b1", Peer.Read(a, 2));
 
             srv.Stop();
             a.Close();
@@ -188,7 +188,7 @@ namespace CommTunnel.Tests
             srv.Start();
             TcpClient a = Connect(17241);
             a.GetStream().Write(new byte[] { 0x01, 0xAB }, 0, 2);
-            Wait.Until(() => File.Exists(LogPath) && File.ReadAllText(LogPath).Contains("EPA Rec: 01 AB"), "the data in the log");
+            Peer.WaitUntil(() => File.Exists(LogPath) && File.ReadAllText(LogPath).Contains("EPA Rec: 01 AB"), "the data in the log");
             srv.Stop();
             a.Close();
 
@@ -223,8 +223,8 @@ namespace CommTunnel.Tests
             typeof(TunnelSrv).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
             TcpClient a = Connect(17261);
             TcpClient b = Connect(17262);
-            Wait.Send(a, "a1");
-            Assert.Equal("a1", Wait.Read(b, 2));
+            Peer.Send(a, "a1");
+            Assert.Equal("a1", Peer.Read(b, 2));
 
             typeof(TunnelSrv).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
             AssertClosedByRelay(a);

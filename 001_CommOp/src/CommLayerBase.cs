@@ -96,11 +96,6 @@ namespace CommOp
     {
         private long mTotal;
 
-        public long Total
-        {
-            get { return mTotal; }
-        }
-
         public void AddData(int count)
         {
             mTotal += count;

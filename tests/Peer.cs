@@ -5,12 +5,12 @@ using System.Threading;
 
 namespace CommTunnel.Tests
 {
-    static class Wait
+    static class Peer
     {
         /// <summary>
         /// Polls until the condition holds, failing after five seconds.
         /// </summary>
-        public static void Until(Func<bool> condition, string what)
+        public static void WaitUntil(Func<bool> condition, string what)
         {
             DateTime end = DateTime.Now.AddSeconds(5);
             while (!condition())
