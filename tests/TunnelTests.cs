@@ -161,22 +161,49 @@ namespace CommTunnel.Tests
             Thread.Sleep(300);
             TcpClient slave = Connect(17232);
             Assert.Equal("b0", Peer.Read(slave, 2));
+            Peer.Send(b, "b1");
+            Assert.Equal("b1", Peer.Read(slave, 2));
 
             TcpClient a = Connect(17231);
+            Assert.Equal("b0b1", Peer.Read(a, 4));
             Peer.Send(slave, "s1");
             Thread.Sleep(300);
             Peer.Send(a, "a1");
             Assert.Equal("a1", Peer.Read(b, 2));
             AssertNothingMore(b);
 
-            Peer.Send(b, "b1");
-            Assert.Equal("b1", Peer.Read(slave, 2));
-            Assert.Equal("b1", Peer.Read(a, 2));
+            Peer.Send(b, "b2");
+            Assert.Equal("b2", Peer.Read(slave, 2));
+            Assert.Equal("b2", Peer.Read(a, 2));
 
             srv.Stop();
             a.Close();
             b.Close();
             slave.Close();
+        }
+
+        [Fact]
+        public void ABLinkThatCannotBeMadeIsSkippedAndTheOthersRelayAndReopen()
+        {
+            WriteConfig("ASCII", Link("EndPointMaster", true, 17271), "",
+                "<TunnelEndPoint><To>true</To><From>true</From></TunnelEndPoint>",
+                EndPoint("TunnelEndPoint", false, 17272, true, true));
+            CommTunnelSrv srv = new CommTunnelSrv();
+            srv.Start();
+            TcpClient a = Connect(17271);
+            Thread.Sleep(300);
+
+            TcpListener listener = Listen(17272);
+            TcpClient b = Accept(listener);
+            Peer.Send(a, "a1");
+            Assert.Equal("a1", Peer.Read(b, 2));
+
+            srv.Stop();
+            AssertClosedByRelay(a);
+            AssertClosedByRelay(b);
+            a.Close();
+            b.Close();
+            listener.Stop();
         }
 
         [Fact]

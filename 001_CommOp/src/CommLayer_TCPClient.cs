@@ -196,6 +196,12 @@ namespace CommOp
             bool bValue = false;
             try
             {
+                // A socket from an earlier Open is closed before it is replaced.
+                if (mClientSocket != null)
+                {
+                    mClientSocket.Close();
+                }
+
                 //TCP with the IPv4 scheme
                 mClientSocket = new Socket(AddressFamily.InterNetwork, 
                     SocketType.Stream, ProtocolType.Tcp);

@@ -203,11 +203,12 @@ namespace CommOp
                 // above and a real reset by the peer take this same path.
                 if (se.ErrorCode == 10054) // Error code for Connection reset by peer
                 {
-                    // Frees the client's slot, then Connect builds a new listener on mPort so the
-                    // next client can connect.
+                    // Closes and frees the client's slot, then Connect builds a new listener on mPort
+                    // so the next client can connect.
                     string str = "Client " + theSockId.m_clientNumber + " Disconnected" + "\n";
 
                     //Set the null statue and wait new connection. 
+                    theSockId.m_currentSocket.Close();
                     this.mWorkerSocketList[theSockId.m_clientNumber - 1] = null;
 
 
@@ -218,7 +219,8 @@ namespace CommOp
                 }
                 else
                 {
-                    throw se;
+                    // Any other receive error ends the link; its owner reopens it.
+                    ChangeLinkStatus(LinkStatus.Disconnected);
                 }
 
             }

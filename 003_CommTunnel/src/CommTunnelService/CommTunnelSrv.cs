@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using CommTunnel;
 using CommOp;
@@ -82,6 +83,7 @@ namespace CommTunnelService
         /// Tears down any links from an earlier run before building new ones, so calling Start
         /// twice does not leave the old ports open or the old handlers attached.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start()
         {
 
@@ -117,7 +119,7 @@ namespace CommTunnelService
                 {
                     for (int i = 0; i < mEP2.Length; i++)
                     {
-                        if (mEP2[i].IsConnected == true)
+                        if (mEP2[i] != null && mEP2[i].IsConnected == true)
                         {
                             this.mEP2[i].Close();
                         }
@@ -134,8 +136,8 @@ namespace CommTunnelService
                     mEP2 = new ICommunicateLayer[count];
                     for(int i=0;i<count;i++)
                     {
-                        // A B link that fails to create or open is logged and skipped. Its slot
-                        // stays null, so the loops that index mEP2 later will throw on it.
+                        // A B link that fails to create or open is logged and skipped. A slot
+                        // whose link could not be created stays null, and the loops skip it.
                         try
                         {
                             // Creation and opening both take the same LinkData, so the endpoint
@@ -184,8 +186,12 @@ namespace CommTunnelService
                     mConfig.IsStarted = true;
                 }
 
-                // Every second, any link that has dropped is reopened. This timer is never stopped
-                // or disposed, so a second Start adds another one.
+                // Every second, any link that has dropped is reopened. Stop and a second Start
+                // dispose the timer of the earlier run.
+                if (timer1 != null)
+                {
+                    timer1.Dispose();
+                }
                 timer1 = new System.Timers.Timer();
                 timer1.Interval = 1000;
                 timer1.Elapsed += new System.Timers.ElapsedEventHandler(timer1_Tick);
@@ -200,8 +206,14 @@ namespace CommTunnelService
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
+            if (timer1 != null)
+            {
+                timer1.Dispose();
+            }
+
             if (mEPMaster != null)
             {
                 mEPMaster.Close();
@@ -218,7 +230,10 @@ namespace CommTunnelService
             {
                 for (int i = 0; i < mEP2.Length; i++)
                 {
-                    this.mEP2[i].Close();
+                    if (this.mEP2[i] != null)
+                    {
+                        this.mEP2[i].Close();
+                    }
                 }
                 this.mEP2 = null;
             }
@@ -237,8 +252,8 @@ namespace CommTunnelService
         }
 
         /// <summary>
-        /// Only B[0] coming up flushes the pending A data. Other B links get data only as new
-        /// traffic arrives.
+        /// Only B[0] coming up flushes the pending A data, and only when it is configured with From.
+        /// Other B links get data only as new traffic arrives.
         /// </summary>
         private void OnEndPoint2LinkStatusChanged(object sender, LinkStatusChangeEventArgs e)
         {
@@ -248,7 +263,7 @@ namespace CommTunnelService
                 {
                     UpdateLog("Endpoint B[" + i.ToString() + "] " + e.Status.ToString());
 
-                    if (i == 0 && e.Status == LinkStatus.Connected) //只要B0连接上，就把等待的数据发过去
+                    if (i == 0 && e.Status == LinkStatus.Connected && ((TunnelEndPoint)mConfig.Endpoint2[i]).From) //只要B0连接上，就把等待的数据发过去
                     {
                         byte[] data;
                         data = (byte[])EP1DataBuffer.ToArray(typeof(byte));
@@ -274,18 +289,18 @@ namespace CommTunnelService
         }
 
         /// <summary>
-        /// When the slave connects, the pending B data is written to the slave.
+        /// When the slave connects, the pending B data is written to the slave if it is configured
+        /// with From. The data stays pending until the master gets it.
         /// </summary>
         private void OnEndPointASlaveLinkStatusChanged(object sender, LinkStatusChangeEventArgs e)
         {
             UpdateLog("Endpoint A Slave  " + e.Status.ToString());
 
-            if (e.Status == LinkStatus.Connected) //只要A连接上，就把等待的数据发过去
+            if (e.Status == LinkStatus.Connected && mConfig.EndPointSlave.From) //只要A连接上，就把等待的数据发过去
             {
                 byte[] data;
                 data = (byte[])EP2DataBuffer.ToArray(typeof(byte));
                 mEPSlaver.Write(data, 0, data.Length);
-                this.EP2DataBuffer.Clear();
             }
         }
 
@@ -329,11 +344,11 @@ namespace CommTunnelService
                     bClear = true;
                 }
 
-                // The slave gets a copy only when it is configured with From. Clearing depends on
-                // the master alone, so data can be sent to the slave again on the next receive.
+                // The slave gets a copy of the new bytes only when it is configured with From.
+                // Clearing depends on the master alone.
                 if (mEPSlaver != null && mEPSlaver.IsConnected == true && mConfig.EndPointSlave.From)
                 {
-                    mEPSlaver.Write(data, 0, data.Length);
+                    mEPSlaver.Write(e.Data, 0, e.Data.Length);
                 }
 
                 if (bClear == true)
@@ -363,7 +378,7 @@ namespace CommTunnelService
             {
                 for (int i = 0; i < mEP2.Length; i++)
                 {
-                    if (mEP2[i].IsConnected && ((TunnelEndPoint)mConfig.Endpoint2[i]).From)
+                    if (mEP2[i] != null && mEP2[i].IsConnected && ((TunnelEndPoint)mConfig.Endpoint2[i]).From)
                     {
                         mEP2[i].Write(data, 0, data.Length);
                         bClear = true;
@@ -398,7 +413,7 @@ namespace CommTunnelService
                 {
                     for (int i = 0; i < mEP2.Length; i++)
                     {
-                        if (mEP2[i].IsConnected && ((TunnelEndPoint)mConfig.Endpoint2[i]).From)
+                        if (mEP2[i] != null && mEP2[i].IsConnected && ((TunnelEndPoint)mConfig.Endpoint2[i]).From)
                         {
                             mEP2[i].Write(data, 0, data.Length);
                             bClear = true;
@@ -415,8 +430,10 @@ namespace CommTunnelService
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread, so it can overlap with the data handlers.
+        /// Runs on a thread-pool thread, so it can overlap with the data handlers, but not with
+        /// another tick, Start or Stop.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void timer1_Tick(object sender, ElapsedEventArgs e)
         {
             if (mEPMaster != null)
@@ -439,7 +456,7 @@ namespace CommTunnelService
             {
                 for (int i = 0; i < mEP2.Length; i++)
                 {
-                    if (mEP2[i].LinkStatus == LinkStatus.Disconnected)
+                    if (mEP2[i] != null && mEP2[i].LinkStatus == LinkStatus.Disconnected)
                     {
                         mEP2[i].Open();
                     }

@@ -22,15 +22,17 @@ namespace CommTunnelService
             {
                 string LogFileName = CommTunnel.HelpFunction.GetCurrentPath() + "\\CommTunnel.log";
 
-                TextWriter Tf = File.AppendText(LogFileName);
-                DateTime CurrentDateTime = DateTime.Now;
+                using (TextWriter Tf = File.AppendText(LogFileName))
+                {
+                    DateTime CurrentDateTime = DateTime.Now;
 
 
 
-                // An exception from the open or write is swallowed, so logging can never stop the
-                // relay. If the write fails, the writer is left unclosed.
-                Tf.WriteLine("{0} {1} {2}", CurrentDateTime.ToString("dd-MM-yyyy"), CurrentDateTime.ToLongTimeString(), str);
-                Tf.Close();
+                    // An exception from the open or write is swallowed, so logging can never stop
+                    // the relay. The writer is closed either way.
+                    Tf.WriteLine("{0} {1} {2}", CurrentDateTime.ToString("dd-MM-yyyy"), CurrentDateTime.ToLongTimeString(), str);
+                    Tf.Close();
+                }
 
 
 
