@@ -199,9 +199,8 @@ namespace CommOp
             catch (SocketException se)
             {
 
-                // 10054 is the value of SocketError.ConnectionReset, so the zero-byte read thrown
-                // above and a real reset by the peer take this same path.
-                if (se.ErrorCode == 10054) // Error code for Connection reset by peer
+                // The zero-byte read thrown above and a real reset by the peer take this same path.
+                if (se.ErrorCode == (int)SocketError.ConnectionReset)
                 {
                     // Closes and frees the client's slot, then Connect builds a new listener on mPort
                     // so the next client can connect.
@@ -263,7 +262,7 @@ namespace CommOp
             Open();
         }
 
-        //Close all sockets including the listening socket and mClientCount the connected socket.
+        //Close all sockets including the listening socket and the connected sockets.
         private void CloseSockets()
         {
             if (mMainSocket != null)
