@@ -88,7 +88,7 @@ namespace CommOp
         {
             // This only starts an asynchronous connect. Open returns before the link is up, and
             // the outcome is reported through ChangeLinkStatus from OnConnected.
-            bool success = Connect(Host, Port);
+            Connect(Host, Port);
         }
 
 
@@ -208,8 +208,7 @@ namespace CommOp
 
                 //server adress
                 IPAddress serverAddress = IPAddress.Parse(Ip);
-                int serverPort = Port;
-                IPEndPoint remoteEP = new IPEndPoint(serverAddress, serverPort);
+                IPEndPoint remoteEP = new IPEndPoint(serverAddress, Port);
 
                 //LinkStatus.Connecting
                 ChangeLinkStatus(LinkStatus.Connecting);
@@ -282,8 +281,6 @@ namespace CommOp
                 // EndReceive returns 0 when the peer has shut down its side of the connection.
                 if (iRx > 0)
                 {
-                    this.mData = theSockId.dataBuffer;
-
                     // Copy only the amount that we received
                     this.mData = new Byte[iRx];
                     Array.Copy(theSockId.dataBuffer, mData, iRx);

@@ -65,9 +65,9 @@ namespace CommTunnelService
 
             string[] args = Environment.GetCommandLineArgs();
 
-            if(Environment.GetCommandLineArgs().Length > 1)
+            if(args.Length > 1)
             {
-                string param1 = Environment.GetCommandLineArgs()[1];
+                string param1 = args[1];
 
                 if(param1 == "-c") //控制台运行模式
                 {
