@@ -276,14 +276,14 @@ namespace CommOp
         {
             try
             {
-                SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
-                int iRx = theSockId.thisSocket.EndReceive(asyn);
+                SocketPacket theSocPkt = (SocketPacket)asyn.AsyncState;
+                int iRx = theSocPkt.thisSocket.EndReceive(asyn);
                 // EndReceive returns 0 when the peer has shut down its side of the connection.
                 if (iRx > 0)
                 {
                     // Copy only the amount that we received
                     this.mData = new Byte[iRx];
-                    Array.Copy(theSockId.dataBuffer, mData, iRx);
+                    Array.Copy(theSocPkt.dataBuffer, mData, iRx);
 
 
                     MyDataReceived(this, new DataReceivedEventArgs(mData));

@@ -169,20 +169,20 @@ namespace CommOp
         // detects any client writing of data on the stream
         public void OnDataReceived(IAsyncResult asyn)
         {
-            SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
+            SocketPacket theSocPkt = (SocketPacket)asyn.AsyncState;
             try
             {
-                int iRx = theSockId.m_currentSocket.EndReceive(asyn);
+                int iRx = theSocPkt.m_currentSocket.EndReceive(asyn);
                 if (iRx > 0)
                 {
                     this.mData = new Byte[iRx];
-                    Array.Copy(theSockId.dataBuffer, this.mData, iRx);
+                    Array.Copy(theSocPkt.dataBuffer, this.mData, iRx);
 
                     // The next receive is posted only after the handlers return, so chunks are
                     // delivered in order on a socket callback thread.
                     this.MyDataReceived(this, new DataReceivedEventArgs(mData));
 
-                    WaitForData(theSockId.m_currentSocket, theSockId.m_clientNumber);
+                    WaitForData(theSocPkt.m_currentSocket, theSocPkt.m_clientNumber);
                 }
                 else
                 {
@@ -204,11 +204,11 @@ namespace CommOp
                 {
                     // Closes and frees the client's slot, then Connect builds a new listener on mPort
                     // so the next client can connect.
-                    string str = "Client " + theSockId.m_clientNumber + " Disconnected" + "\n";
+                    string str = "Client " + theSocPkt.m_clientNumber + " Disconnected" + "\n";
 
                     //Set the null statue and wait new connection. 
-                    theSockId.m_currentSocket.Close();
-                    this.mWorkerSocketList[theSockId.m_clientNumber - 1] = null;
+                    theSocPkt.m_currentSocket.Close();
+                    this.mWorkerSocketList[theSocPkt.m_clientNumber - 1] = null;
 
 
                     //This BeginAccept Method, Only support for one connection

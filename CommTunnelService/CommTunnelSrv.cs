@@ -31,7 +31,7 @@ namespace CommTunnelService
         TunnelConfig mConfig = new TunnelConfig();
 
         private ICommunicateLayer mEPMaster = null;
-        private ICommunicateLayer mEPSlaver = null;
+        private ICommunicateLayer mEPSlave = null;
         private ICommunicateLayer[] mEP2 = null;
 
         /// <summary>
@@ -106,14 +106,14 @@ namespace CommTunnelService
                     this.mEPMaster = null;
                 }
 
-                if (mEPSlaver != null)
+                if (mEPSlave != null)
                 {
-                    if (mEPSlaver.IsConnected == true) //先关闭串口
+                    if (mEPSlave.IsConnected == true) //先关闭串口
                     {
-                        this.mEPSlaver.Close();
+                        this.mEPSlave.Close();
                     }
 
-                    this.mEPSlaver = null;
+                    this.mEPSlave = null;
                 }
                 if (mEP2 != null)
                 {
@@ -167,10 +167,10 @@ namespace CommTunnelService
 
                 if (mConfig.EndPointSlave != null)
                 {
-                    mEPSlaver = CommLayerBase.CreateCommunicateObject(mConfig.EndPointSlave.LinkData);
-                    mEPSlaver.DataReceived +=new DataReceivedEventHandler(OnEndPointASlaveDataReceived);
-                    mEPSlaver.LinkStatusChanged +=new LinkStatusChangedHandler(OnEndPointASlaveLinkStatusChanged);
-                    mEPSlaver.OpenWithPara(mConfig.EndPointSlave.LinkData);
+                    mEPSlave = CommLayerBase.CreateCommunicateObject(mConfig.EndPointSlave.LinkData);
+                    mEPSlave.DataReceived +=new DataReceivedEventHandler(OnEndPointASlaveDataReceived);
+                    mEPSlave.LinkStatusChanged +=new LinkStatusChangedHandler(OnEndPointASlaveLinkStatusChanged);
+                    mEPSlave.OpenWithPara(mConfig.EndPointSlave.LinkData);
                 }
 
 
@@ -220,10 +220,10 @@ namespace CommTunnelService
                 this.mEPMaster = null;
             }
 
-            if (mEPSlaver != null)
+            if (mEPSlave != null)
             {
-                mEPSlaver.Close();
-                this.mEPSlaver = null;
+                mEPSlave.Close();
+                this.mEPSlave = null;
             }
 
             if (this.mEP2 != null)
@@ -300,7 +300,7 @@ namespace CommTunnelService
             {
                 byte[] data;
                 data = (byte[])EP2DataBuffer.ToArray(typeof(byte));
-                mEPSlaver.Write(data, 0, data.Length);
+                mEPSlave.Write(data, 0, data.Length);
             }
         }
 
@@ -346,9 +346,9 @@ namespace CommTunnelService
 
                 // The slave gets a copy of the new bytes only when it is configured with From.
                 // Clearing depends on the master alone.
-                if (mEPSlaver != null && mEPSlaver.IsConnected == true && mConfig.EndPointSlave.From)
+                if (mEPSlave != null && mEPSlave.IsConnected == true && mConfig.EndPointSlave.From)
                 {
-                    mEPSlaver.Write(e.Data, 0, e.Data.Length);
+                    mEPSlave.Write(e.Data, 0, e.Data.Length);
                 }
 
                 if (bClear == true)
@@ -444,11 +444,11 @@ namespace CommTunnelService
                 }
             }
 
-            if (mEPSlaver != null)
+            if (mEPSlave != null)
             {
-                if (mEPSlaver.LinkStatus == LinkStatus.Disconnected)
+                if (mEPSlave.LinkStatus == LinkStatus.Disconnected)
                 {
-                    mEPSlaver.Open();
+                    mEPSlave.Open();
                 }
             }
 

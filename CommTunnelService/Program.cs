@@ -9,9 +9,9 @@ namespace CommTunnelService
     /// Opens and closes the log file for every line, so the file stays readable while the service
     /// runs.
     /// </summary>
-    public class Loger // 记录日志类
+    public class Logger // 记录日志类
     {
-        public Loger()
+        public Logger()
         {
 
         }
@@ -49,7 +49,7 @@ namespace CommTunnelService
     {
         
         #region Properties
-        public static Loger log = new Loger();
+        public static Logger log = new Logger();
         #endregion
 
 

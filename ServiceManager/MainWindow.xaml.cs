@@ -42,7 +42,7 @@ namespace ServiceManager
 
         private void btnInstall_Click(object sender, RoutedEventArgs e)
         {
-            if (IsDeviceServerServiceExist(cServiceName) == false)
+            if (IsServiceExist(cServiceName) == false)
             {
                 try
                 {
@@ -53,7 +53,7 @@ namespace ServiceManager
 
                     // Success is confirmed by looking the service up again rather than trusting
                     // that no exception means it was registered.
-                    if (IsDeviceServerServiceExist(cServiceName) == true)
+                    if (IsServiceExist(cServiceName) == true)
                     {
                         MessageBox.Show("Install Comm Tunnel Service successful");
                     }
@@ -66,7 +66,7 @@ namespace ServiceManager
 
             RefreshControls();
         }
-        bool IsDeviceServerServiceExist(string seviceName)
+        bool IsServiceExist(string serviceName)
         {
             bool result = false;
 
@@ -75,7 +75,7 @@ namespace ServiceManager
             foreach (ServiceController SC in ServiceControllers)
             {
                 // Service names are matched ignoring case, as Windows treats them.
-                if (SC.ServiceName.Equals(seviceName, StringComparison.CurrentCultureIgnoreCase))
+                if (SC.ServiceName.Equals(serviceName, StringComparison.CurrentCultureIgnoreCase))
                 {
                     result = true;
                     break;
@@ -89,19 +89,19 @@ namespace ServiceManager
             // Refresh drops the cached Status, otherwise the buttons would keep showing the state
             // from the first query even after the service starts or stops elsewhere.
             serviceController1.Refresh();
-            bool isServerExist = IsDeviceServerServiceExist(cServiceName);
-            btnInstall.IsEnabled = !isServerExist;
-            btnUninstall.IsEnabled = isServerExist;
+            bool isServiceExist = IsServiceExist(cServiceName);
+            btnInstall.IsEnabled = !isServiceExist;
+            btnUninstall.IsEnabled = isServiceExist;
             // Status is read only when the service exists; reading Status on a controller whose
             // service is not installed throws, so the && short-circuit is what keeps the timer
             // tick from failing.
-            btnStart.IsEnabled = (isServerExist && serviceController1.Status == ServiceControllerStatus.Stopped);
-            btnStop.IsEnabled = (isServerExist && serviceController1.Status == ServiceControllerStatus.Running);            
+            btnStart.IsEnabled = (isServiceExist && serviceController1.Status == ServiceControllerStatus.Stopped);
+            btnStop.IsEnabled = (isServiceExist && serviceController1.Status == ServiceControllerStatus.Running);            
         }
 
         private void btnUninstall_Click(object sender, RoutedEventArgs e)
         {
-            if (IsDeviceServerServiceExist(cServiceName))
+            if (IsServiceExist(cServiceName))
             {
                 try
                 {
@@ -111,7 +111,7 @@ namespace ServiceManager
 
                     ManagedInstallerClass.InstallHelper(new string[] { "/u", cServiceName + ".exe" });
 
-                    if (IsDeviceServerServiceExist(cServiceName) == false)
+                    if (IsServiceExist(cServiceName) == false)
                     {
                         MessageBox.Show("Uninstall Comm Tunnel Service successful");
                     }
@@ -127,7 +127,7 @@ namespace ServiceManager
 
         private void btnStart_Click(object sender, RoutedEventArgs e)
         {
-            if (IsDeviceServerServiceExist(cServiceName) && serviceController1.Status == ServiceControllerStatus.Stopped)
+            if (IsServiceExist(cServiceName) && serviceController1.Status == ServiceControllerStatus.Stopped)
                 serviceController1.Start();
 
             RefreshControls();
@@ -141,7 +141,7 @@ namespace ServiceManager
         }
         private void StopService()
         {
-            if (IsDeviceServerServiceExist(cServiceName) && serviceController1.Status == ServiceControllerStatus.Running)
+            if (IsServiceExist(cServiceName) && serviceController1.Status == ServiceControllerStatus.Running)
                 serviceController1.Stop();
 
             RefreshControls();
