@@ -59,6 +59,17 @@ namespace CommTunnel.Tests
             return listener;
         }
 
+        /// <summary>
+        /// Shares write access, so polling the log never makes the relay's append fail.
+        /// </summary>
+        static string ReadLog()
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         static void AssertNothingMore(TcpClient peer)
         {
             Thread.Sleep(300);
@@ -214,8 +225,9 @@ namespace CommTunnel.Tests
             CommTunnelSrv srv = new CommTunnelSrv();
             srv.Start();
             TcpClient a = Connect(17241);
+            Thread.Sleep(300);
             a.GetStream().Write(new byte[] { 0x01, 0xAB }, 0, 2);
-            Peer.WaitUntil(() => File.Exists(LogPath) && File.ReadAllText(LogPath).Contains("EPA Rec: 01 AB"), "the data in the log");
+            Peer.WaitUntil(() => File.Exists(LogPath) && ReadLog().Contains("EPA Rec: 01 AB"), "the data in the log");
             srv.Stop();
             a.Close();
 
@@ -250,6 +262,7 @@ namespace CommTunnel.Tests
             typeof(TunnelSrv).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
             TcpClient a = Connect(17261);
             TcpClient b = Connect(17262);
+            Thread.Sleep(300);
             Peer.Send(a, "a1");
             Assert.Equal("a1", Peer.Read(b, 2));
 
