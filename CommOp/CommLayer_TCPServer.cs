@@ -204,7 +204,6 @@ namespace CommOp
                 {
                     // Closes and frees the client's slot, then Connect builds a new listener on mPort
                     // so the next client can connect.
-                    string str = "Client " + theSocPkt.m_clientNumber + " Disconnected" + "\n";
 
                     //Set the null statue and wait new connection. 
                     theSocPkt.m_currentSocket.Close();
